@@ -44,7 +44,8 @@ public sealed partial class ScaleRuler : Control
     {
         var ft = MakeText(s, size, color, weight);
         ft.TextAlignment = align;
-        dc.DrawText(ft, new Point(align == TextAlignment.Center ? x - ft.Width / 2 : x, y));
+        dc.DrawText(ft, new Point(align == TextAlignment.Center ? x - ft.Width / 2
+            : align == TextAlignment.Right ? x - ft.Width : x, y));
     }
 
     static void RoundRect(DrawingContext dc, Rect r, double radius, IBrush fill, IPen? pen = null)

@@ -297,7 +297,7 @@ public sealed class ScaleCalculatorView : UserControl
             Padding = new Thickness(10, 6),
             MinHeight = 34,
             Width = 92,
-            ItemsSource = new[] { "unit.km", "unit.m", "unit.cm" },
+            ItemsSource = new[] { T("unit.km"), T("unit.m"), T("unit.cm") },
             SelectedIndex = 0
         };
         _unitBox.SelectionChanged += (_, _) => { SyncUnitDisplay(); RefreshAll(syncInputs: true); };
@@ -645,7 +645,7 @@ public sealed class ScaleCalculatorView : UserControl
         _realResultText!.Text = $"{ScaleMath.Num(dispReal)} {T(realUnitKey)}";
         _scaleResultText!.Text = $"1 : {ScaleMath.FormatN(_state.N)}";
         _digitalText!.Text = ScaleMath.Digital(_state.N);
-        _verbalText!.Text = TF("forms.verbalTpl", ScaleMath.VerbalDistance(_state.N));
+        _verbalText!.Text = TF("forms.verbalTpl", ScaleMath.VerbalDistance(_state.N, T));
         _segmentText!.Text = TF("forms.segmentDesc", ScaleMath.SegmentLabel(_ruler!.Segment.MetersPerDiv), _ruler!.Segment.DivCount);
 
         var gradeKey = ScaleMath.GradeKey(_state.N);
@@ -731,7 +731,7 @@ public sealed class ScaleCalculatorView : UserControl
 
     private void NewQuiz()
     {
-        _quiz = ScaleMath.GenerateQuiz(_rnd);
+        _quiz = ScaleMath.GenerateQuiz(_rnd, T);
         _quizAnswered = false;
         _quizInput!.Text = "";
         _quizFeedback!.Text = "";

@@ -111,11 +111,11 @@ namespace QuabeTec.ScaleCalculator
             return v.ToString("0.####", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>实际距离 = 数值 + 单位键（≥1 m 用 m，≥1 km 用 km）。</summary>
-        public static string FormatRealCm(double cm)
+        /// <summary>实际距离 = 数值 + 单位（≥1 m 用 m，≥1 km 用 km），单位文字由界面的 t 译出。</summary>
+        public static string FormatRealCm(double cm, Func<string, string> t)
         {
             var (v, key) = HumanReal(cm);
-            return Num(v) + " " + key;
+            return Num(v) + " " + t(key);
         }
 
         /// <summary>比例尺 N 的数字部分（无单位）。</summary>
@@ -125,7 +125,7 @@ namespace QuabeTec.ScaleCalculator
         public static string Digital(double n) => "1 : " + FormatN(n);
 
         /// <summary>地图 1 厘米 代表 多少：与 FormatRealCm 等价（换算自同一厘米量）。</summary>
-        public static string VerbalDistance(double n) => FormatRealCm(n);
+        public static string VerbalDistance(double n, Func<string, string> t) => FormatRealCm(n, t);
 
         /// <summary>实际 realCm（厘米）缩成纸面长度 → 图上厘米。</summary>
         public static double RealToMapCm(double realCm, double n)
@@ -245,7 +245,7 @@ namespace QuabeTec.ScaleCalculator
         //  练习题生成
         // ------------------------------------------------------------------
 
-        public static QuizItem GenerateQuiz(Random rnd)
+        public static QuizItem GenerateQuiz(Random rnd, Func<string, string> t)
         {
             var mode = (SolveMode)rnd.Next(0, 3);
             // 经典情形：图距 1–12 cm，比例 1:1000–1:10000000
@@ -270,12 +270,11 @@ namespace QuabeTec.ScaleCalculator
                 }
                 case SolveMode.Map:
                 {
-                    var (v, key) = HumanReal(realCm);
                     return new QuizItem
                     {
                         Mode = SolveMode.Map,
                         PromptKey = "quiz.promptMap",
-                        PromptArgs = new object[] { FormatN(n), Num(v) },
+                        PromptArgs = new object[] { FormatN(n), FormatRealCm(realCm, t) },
                         Answer = map,
                         AnswerUnitKey = "unit.cm",
                         StepKeys = new[] { "steps.2.formulaMap", "steps.4.result" },
@@ -283,12 +282,11 @@ namespace QuabeTec.ScaleCalculator
                 }
                 default:
                 {
-                    var (v2, key2) = HumanReal(realCm);
                     return new QuizItem
                     {
                         Mode = SolveMode.Scale,
                         PromptKey = "quiz.promptScale",
-                        PromptArgs = new object[] { Num(map), Num(v2) },
+                        PromptArgs = new object[] { Num(map), FormatRealCm(realCm, t) },
                         Answer = n,
                         AnswerUnitKey = "unit.none",
                         StepKeys = new[] { "steps.1.unify", "steps.2.formulaScale", "steps.4.result" },

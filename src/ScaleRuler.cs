@@ -36,7 +36,11 @@ public sealed partial class ScaleRuler : Control
     public bool RealOverflow { get; private set; }
     public SegmentScale Segment { get; private set; } = new() { MetersPerDiv = 1000, DivPx = 46 };
 
-    public void Refresh() => InvalidateVisual();
+    public void Refresh()
+    {
+        Segment = ScaleMath.PickSegment(State.N, PxPerCm, 62);
+        InvalidateVisual();
+    }
 
     // ---- 绘制基础 ----
     static void Text(DrawingContext dc, string s, double x, double y, double size, Color color,

@@ -616,6 +616,7 @@ public sealed class ScaleCalculatorView : UserControl
     {
         _state.MapCm = 3;
         _state.N = 100000;
+        _state.RealCm = 300000;
         ScaleMath.Solve(_state);
         RefreshAll(syncInputs: true);
     }

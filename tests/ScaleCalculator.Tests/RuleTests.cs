@@ -3,31 +3,25 @@ namespace QuabeTec.ScaleCalculator.Tests;
 /// <summary>各项工作所依赖的规则：每个分支一例。</summary>
 public class RuleTests
 {
+    static ScaleState Solved(double mapCm, double realCm, double n, SolveMode mode)
+    {
+        var s = new ScaleState { MapCm = mapCm, RealCm = realCm, N = n, Mode = mode };
+        ScaleMath.Solve(s);
+        return s;
+    }
+
     [Fact]
     public void Solve_each_mode_and_clamps()
     {
-        var s = new ScaleState { MapCm = 2, RealCm = 1, N = 50000, Mode = SolveMode.Real };
-        ScaleMath.Solve(s);
-        Assert.Equal(100000, s.RealCm);
-
-        s = new ScaleState { MapCm = 1, RealCm = 600000, N = 200000, Mode = SolveMode.Map };
-        ScaleMath.Solve(s);
-        Assert.Equal(3, s.MapCm);
-
-        s = new ScaleState { MapCm = 4, RealCm = 1200000, N = 1, Mode = SolveMode.Scale };
-        ScaleMath.Solve(s);
-        Assert.Equal(300000, s.N);
+        Assert.Equal(100000, Solved(2, 1, 50000, SolveMode.Real).RealCm);
+        Assert.Equal(3, Solved(1, 600000, 200000, SolveMode.Map).MapCm);
+        Assert.Equal(300000, Solved(4, 1200000, 1, SolveMode.Scale).N);
 
         // 负数归零、N 不小于 1；图上为 0 或实地小于图上时比例尺取 1
-        s = new ScaleState { MapCm = -3, RealCm = -5, N = 0.5, Mode = SolveMode.Real };
-        ScaleMath.Solve(s);
+        var s = Solved(-3, -5, 0.5, SolveMode.Real);
         Assert.Equal((0.0, 0.0, 1.0), (s.MapCm, s.RealCm, s.N));
-        s = new ScaleState { MapCm = 0, RealCm = 500, N = 7, Mode = SolveMode.Scale };
-        ScaleMath.Solve(s);
-        Assert.Equal(1, s.N);
-        s = new ScaleState { MapCm = 10, RealCm = 5, N = 7, Mode = SolveMode.Scale };
-        ScaleMath.Solve(s);
-        Assert.Equal(1, s.N);
+        Assert.Equal(1, Solved(0, 500, 7, SolveMode.Scale).N);
+        Assert.Equal(1, Solved(10, 5, 7, SolveMode.Scale).N);
     }
 
     [Fact]

@@ -219,7 +219,7 @@ public sealed partial class ScaleRuler : Control
         double total = seg.DivPx * seg.DivCount;
         if (total > barW)
         {
-            seg = ScaleMath.PickSegment(State.N * 3, PxPerCm, 62);
+            seg = ScaleMath.PickSegment(State.N, PxPerCm, 62 / 3.0);
             Segment = seg;
             total = seg.DivPx * seg.DivCount;
         }
@@ -232,7 +232,7 @@ public sealed partial class ScaleRuler : Control
             dc.FillRectangle(new SolidColorBrush(i % 2 == 0 ? CInk : CSurface), rect);
             dc.DrawRectangle(null, new Pen(new SolidColorBrush(CInk)), rect);
             Text(dc, i == 0 ? "0" : ScaleMath.SegmentLabel(seg.MetersPerDiv * i),
-                sx + (i + 1) * seg.DivPx, y + rowY + 3, 9.5, CInkDim, null, TextAlignment.Center);
+                sx + i * seg.DivPx, y + rowY + 3, 9.5, CInkDim, null, TextAlignment.Center);
         }
         Text(dc, ScaleMath.SegmentLabel(seg.MetersPerDiv), sx + total / 2, y + rowY + 17, 10, CInkDim,
             FontWeight.SemiBold, TextAlignment.Center);

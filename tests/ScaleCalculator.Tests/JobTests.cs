@@ -214,6 +214,31 @@ public class JobTests
     }
 
     [AvaloniaFact]
+    public void Graphic_scale_is_drawn_at_the_scale_shown()
+    {
+        var ink = Color.Parse("#111A2E").ToUInt32();
+        var ruler = new ScaleRuler { Width = 800, Height = 470 };
+        var window = new Window { Width = 800, Height = 470, Content = ruler };
+        window.Show();
+        var pixels = Ui.Pixels((WriteableBitmap)window.CaptureRenderedFrame()!, out int width);
+        // 分段尺的格子行：一行里连着 40 px 以上的墨色；“0” 写在它的起点之下
+        var rows = Enumerable.Range(0, 470).Where(y => Enumerable.Range(0, width - 40)
+            .Any(x => Enumerable.Range(x, 40).All(i => pixels[y * width + i] == ink))).ToList();
+        int start = Enumerable.Range(0, width).First(x => pixels[rows[0] * width + x] == ink);
+        Assert.Contains(Enumerable.Range(rows[^1] + 3, 12), y => Enumerable.Range(start - 3, 7)
+            .Any(x => pixels[y * width + x] != 0xFFFFFFFF));
+
+        // 棒宽放不下时换更细的分格，每格的宽仍按当前比例尺
+        ruler.Width = window.Width = 450;
+        ruler.State.N = 250000;
+        ruler.Refresh();
+        window.CaptureRenderedFrame();
+        var seg = ruler.Segment;
+        Assert.True(seg.DivPx * seg.DivCount <= 450 - 64);
+        Assert.Equal(seg.MetersPerDiv * 100 / 250000 * ruler.PxPerCm, seg.DivPx, 6);
+    }
+
+    [AvaloniaFact]
     public void Real_world_ruler()
     {
         var ui = new Ui();

@@ -182,8 +182,8 @@ public sealed class ScaleCalculatorView : UserControl
         Grid.SetColumn(leftPad, 0);
         grid.Children.Add(leftPad);
 
-        var rightPad = new Border { Padding = new Thickness(10, 14, 20, 14), VerticalAlignment = VerticalAlignment.Center, Child = V(4) };
-        var rp = (StackPanel)rightPad.Child!;
+        var rp = V(4);
+        var rightPad = new Border { Padding = new Thickness(10, 14, 20, 14), VerticalAlignment = VerticalAlignment.Center, Child = rp };
         rp.Children.Add(Tb(T("mode.hint"), 10.5, CInkFaint, align: TextAlignment.Right));
         rp.Children.Add(modeRow);
         Grid.SetColumn(rightPad, 1);
@@ -220,7 +220,7 @@ public sealed class ScaleCalculatorView : UserControl
         {
             var b = Btn(T(p.NameKey));
             b.Tag = p;
-            b.Click += (_, _) => ApplyPreset((PresetItem)b.Tag!);
+            b.Click += (_, _) => ApplyPreset(p);
             b.Margin = new Thickness(0, 0, 6, 6);
             _presetPanel.Children.Add(b);
         }
@@ -309,7 +309,7 @@ public sealed class ScaleCalculatorView : UserControl
         var stack = V(6);
         stack.Children.Add(top);
         stack.Children.Add(row);
-        var card = new Border
+        _realCard = new Border
         {
             Background = B(CSurfaceAlt),
             BorderBrush = B(CLine),
@@ -318,7 +318,6 @@ public sealed class ScaleCalculatorView : UserControl
             Padding = new Thickness(12),
             Child = stack
         };
-        _realCard = card;
         return _realCard;
     }
 
@@ -340,7 +339,7 @@ public sealed class ScaleCalculatorView : UserControl
         var stack = V(6);
         stack.Children.Add(top);
         stack.Children.Add(row);
-        var card = new Border
+        _scaleCard = new Border
         {
             Background = B(CSurfaceAlt),
             BorderBrush = B(CLine),
@@ -349,7 +348,6 @@ public sealed class ScaleCalculatorView : UserControl
             Padding = new Thickness(12),
             Child = stack
         };
-        _scaleCard = card;
         return _scaleCard;
     }
 
@@ -365,7 +363,7 @@ public sealed class ScaleCalculatorView : UserControl
             Height = 470,
             VerticalAlignment = VerticalAlignment.Top,
         };
-        var rulerCard = Card(_ruler) as Border ?? new Border();
+        var rulerCard = Card(_ruler);
         rulerCard.Padding = new Thickness(6);
         return rulerCard;
     }
@@ -598,8 +596,8 @@ public sealed class ScaleCalculatorView : UserControl
 
     private static void StyleCard(Border card, bool active)
     {
-        card.Background = B(active ? Color.Parse("#F0F5FF") : Color.Parse("#F7F9FE"));
-        card.BorderBrush = B(active ? Color.Parse("#2F6BFF") : Color.Parse("#E3E8F3"));
+        card.Background = B(active ? Color.Parse("#F0F5FF") : CSurfaceAlt);
+        card.BorderBrush = B(active ? CAccent : CLine);
         card.BorderThickness = new Thickness(active ? 1.5 : 1);
     }
 
@@ -636,7 +634,6 @@ public sealed class ScaleCalculatorView : UserControl
             _mapBox!.Text = ScaleMath.Num(_state.MapCm);
             _mapSlider!.Value = Math.Clamp(_state.MapCm, 0.1, 20);
             _nBox!.Text = ScaleMath.FormatN(_state.N);
-            var (rDisp, _) = ScaleMath.HumanReal(_state.RealCm);
             _realBox!.Text = ScaleMath.Num(ScaleMath.ToUnit(_state.RealCm, _realUnit));
             _suppress = false;
         }
@@ -665,7 +662,7 @@ public sealed class ScaleCalculatorView : UserControl
     private void BuildSteps()
     {
         _stepsPanel!.Children.Clear();
-        string realStr = ScaleMath.Num(_state.MapCm);
+        string mapStr = ScaleMath.Num(_state.MapCm);
         string rcmStr = ScaleMath.Num(_state.RealCm);
         string nStr = ScaleMath.FormatN(_state.N);
         var (hVal, hKey) = ScaleMath.HumanReal(_state.RealCm);
@@ -686,9 +683,9 @@ public sealed class ScaleCalculatorView : UserControl
 
         string formulaStr = _state.Mode switch
         {
-            SolveMode.Real => realStr + " cm × " + nStr,
+            SolveMode.Real => mapStr + " cm × " + nStr,
             SolveMode.Map => rcmStr + " cm ÷ " + nStr,
-            _ => rcmStr + " cm ÷ " + realStr + " cm",
+            _ => rcmStr + " cm ÷ " + mapStr + " cm",
         };
 
         var lines = new List<string>
@@ -719,7 +716,7 @@ public sealed class ScaleCalculatorView : UserControl
     {
         var lmIdx = _landmarkBox!.SelectedIndex;
         if (lmIdx < 0 || lmIdx >= _data.Landmarks.Count) return;
-        var mapCm = ScaleMath.RealToMapCm(_data.Landmarks[lmIdx].Meters * 100.0, _state.N);
+        var mapCm = ScaleMath.RealToMapCm(_data.Landmarks[lmIdx].Meters * ScaleMath.CmPerM, _state.N);
         var barPx = ScaleMath.CmToPx(mapCm, _ruler!.PxPerCm);
         var (disp, key) = ScaleMath.HumanReal(mapCm);
         string note;
@@ -738,8 +735,7 @@ public sealed class ScaleCalculatorView : UserControl
         _quizFeedback!.Text = "";
         _quizSteps!.Children.Clear();
         _quizPrompt!.Text = TF(_quiz.PromptKey, _quiz.PromptArgs);
-        var unitText = _quiz.AnswerUnitKey == "unit.none" ? T("unit.none") : T(_quiz.AnswerUnitKey);
-        _quizUnit!.Text = TF("quiz.unit", unitText);
+        _quizUnit!.Text = TF("quiz.unit", T(_quiz.AnswerUnitKey));
         _quizStreak!.Text = TF("quiz.streak", _streak);
     }
 

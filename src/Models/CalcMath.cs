@@ -47,14 +47,14 @@ namespace QuabeTec.ScaleCalculator
     public sealed class QuizItem
     {
         public SolveMode Mode;
-        /// <summary>用 AppStrings 的 {0}/{1} 占位；参数见 <see cref="PromptArgs"/>。</summary>
+        /// <summary>用 DefaultTexts 文案的 {0}/{1} 占位；参数见 <see cref="PromptArgs"/>。</summary>
         public string PromptKey = "";
         public object[] PromptArgs = Array.Empty<object>();
         public double Answer;
         /// <summary>容差比例（0.02 = 2%），四舍五入误差不判错。</summary>
         public double Tolerance = 0.02;
         public string AnswerUnitKey = "unit.cm";
-        /// <summary>解题步骤键（AppStrings），按序列出。</summary>
+        /// <summary>解题步骤键（DefaultTexts），按序列出。</summary>
         public string[] StepKeys = Array.Empty<string>();
     }
 
@@ -92,7 +92,6 @@ namespace QuabeTec.ScaleCalculator
         /// <summary>厘米数按量级换成「实际距离」显示单位。</summary>
         public static (double value, string unitKey) HumanReal(double cm)
         {
-            if (cm < 1) return (cm, "unit.cm");
             if (cm < CmPerM) return (cm, "unit.cm");
             if (cm < CmPerKm) return (cm / CmPerM, "unit.m");
             return (cm / CmPerKm, "unit.km");
